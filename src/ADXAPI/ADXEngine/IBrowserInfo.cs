@@ -1,0 +1,11 @@
+namespace ADXAPI
+{
+    public interface IBrowserInfo
+    {
+        string GetIdentity();
+
+        string GetResolution();
+
+        string GetCapabilities();
+    }
+}

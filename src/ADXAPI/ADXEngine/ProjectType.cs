@@ -1,0 +1,8 @@
+namespace ADXAPI
+{
+    public enum ProjectType
+    {
+        ADC,
+        ADP
+    }
+}

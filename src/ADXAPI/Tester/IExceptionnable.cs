@@ -1,0 +1,7 @@
+namespace ADXAPI
+{
+    public interface IExceptionnable
+    {
+        System.Exception LastException { get;  }
+    }
+}
