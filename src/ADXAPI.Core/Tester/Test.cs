@@ -133,7 +133,7 @@ namespace ADXAPI
                 success = Asserts();
                 if (!success)
                 {
-                    if (_meta.ProjectType == AppProjectTypeEnum.App)
+                    if (_meta.ProjectType == ProjectType.ADP)
                     {
                         _errorMessage += "\r\n==== OUTPUTS ====";
                         _errorMessage += "\r\nPage:\r\n" + _adxRender.Html + "\r\n";

@@ -1,0 +1,1 @@
+document.querySelector(".sample input").focus();
