@@ -10,11 +10,11 @@ namespace ADXAPI.Tests
         public void RunsTheSampleAdcTestFile()
         {
             string project = TestProject.Sample("sample-adc");
-            var tester = TestProject.LoadTests(project, File.ReadAllText(Path.Combine(project, "tests", "units", "tests.xml")));
+            var tester = TestProject.LoadTestFile(project, Path.Combine(project, "tests", "units", "tests.xml"));
 
             // the main output needs javascript, the fallback is taken without; a case's property beats the default
             var results = tester.RunAll();
-            Assert.True(results.All(result => result.Success), string.Join("\n", results.Select(result => result.ErrorMessage)));
+            TestProject.AssertAllPassed(results);
             Assert.Equal(5, results.SuccessCount);
             Assert.Equal(16, results.AssertCount);
 
@@ -47,7 +47,7 @@ namespace ADXAPI.Tests
               </units></tests>");
 
             var results = tester.RunAll();
-            Assert.True(results.All(result => result.Success), string.Join("\n", results.Select(result => result.ErrorMessage)));
+            TestProject.AssertAllPassed(results);
         }
 
         [Fact]

@@ -11,10 +11,10 @@ namespace ADXAPI.Tests
         public void RunsTheSampleAdpTestFile()
         {
             string project = TestProject.Sample("sample-adp");
-            var tester = TestProject.LoadTests(project, File.ReadAllText(Path.Combine(project, "tests", "units", "tests.xml")));
+            var tester = TestProject.LoadTestFile(project, Path.Combine(project, "tests", "units", "tests.xml"));
 
             var results = tester.RunAll();
-            Assert.True(results.All(result => result.Success), string.Join("\n", results.Select(result => result.ErrorMessage)));
+            TestProject.AssertAllPassed(results);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // CasesManager is one shared instance: the test files load one at a time.
@@ -51,9 +52,19 @@ namespace ADXAPI.Tests
         {
             string testFile = Path.Combine(Path.GetTempPath(), "adxapi-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(testFile, testsXml);
+            return LoadTestFile(project, testFile);
+        }
+
+        public static Tester LoadTestFile(string project, string testFile)
+        {
             var tester = new Tester(Load(project));
             Assert.True(tester.Load(testFile), tester.LastException?.Message);
             return tester;
+        }
+
+        public static void AssertAllPassed(ITestResults results)
+        {
+            Assert.True(results.All(result => result.Success), string.Join("\n", results.Select(result => result.ErrorMessage)));
         }
     }
 }
