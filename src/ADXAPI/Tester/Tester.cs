@@ -203,9 +203,9 @@ namespace ADXAPI
             {
                 if (node.Name == "info")
                 {
-                    foreach (XmlNode child in from XmlNode child in node.ChildNodes where child.Name == "constraints" from XmlNode sub in child.ChildNodes where sub.Attributes != null where sub.Attributes != null && (sub.Attributes["on"] != null && sub.Attributes["on"].Value == "questions") select sub)
+                    foreach (XmlNode constraint in from XmlNode child in node.ChildNodes where child.Name == "constraints" from XmlNode sub in child.ChildNodes where sub.Attributes != null && (sub.Attributes["on"] != null && sub.Attributes["on"].Value == "questions") select sub)
                     {
-                        questionsConstraintsNode = child;
+                        questionsConstraintsNode = constraint;
                     }
                 }
 
@@ -227,11 +227,11 @@ namespace ADXAPI
                 return "";
             }
 
-            var resultXMlTest = new StringBuilder();
+            var resultXmlTest = new StringBuilder();
 
-            resultXMlTest.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
-            resultXMlTest.AppendLine(@"<tests xmlns=""http://schemas.example/2.1.0/ADXUnitTestSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:schemaLocation=""http://schemas.example/2.1.0/ADXUnitTestSchema https://schemas.example/ADXSchema/2.1.0/ADXUnitTests.xsd"">");
-            resultXMlTest.AppendLine("<units>");
+            resultXmlTest.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
+            resultXmlTest.AppendLine(@"<tests xmlns=""http://schemas.example/2.1.0/ADXUnitTestSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:schemaLocation=""http://schemas.example/2.1.0/ADXUnitTestSchema https://schemas.example/ADXSchema/2.1.0/ADXUnitTests.xsd"">");
+            resultXmlTest.AppendLine("<units>");
 
             if (questionsConstraintsNode.Attributes != null)
             {
@@ -245,12 +245,12 @@ namespace ADXAPI
                     string outputId = SecurityElement.Escape(outputNode.Attributes["id"].Value);
                     foreach (string attributeName in from XmlAttribute attribute in questionsConstraintsNode.Attributes where attribute.Name != "on" where attribute.Value != "false" && attribute.Value != "0" select attribute.Name)
                     {
-                        resultXMlTest.AppendFormat(@"<test id=""auto_test_not_error_{1}_with_{0}"" description=""The output of `{1}` should not be produce an error with `{0}` question"" fixture=""" + attributeName + @".xml""><arrange><output id=""{1}"" /></arrange>
+                        resultXmlTest.AppendFormat(@"<test id=""auto_test_not_error_{1}_with_{0}"" description=""The output of `{1}` should not be produce an error with `{0}` question"" fixture=""" + attributeName + @".xml""><arrange><output id=""{1}"" /></arrange>
 <asserts><assert_not_error  /></asserts>
 </test>
 ", SecurityElement.Escape(attributeName), outputId);
 
-                        resultXMlTest.AppendFormat(@"<test id=""auto_test_not_empty_{1}_with_{0}"" description=""The output of `{1}` should not be empty with `{0}` question"" fixture=""" + attributeName + @".xml""><arrange><output id=""{1}"" /></arrange>
+                        resultXmlTest.AppendFormat(@"<test id=""auto_test_not_empty_{1}_with_{0}"" description=""The output of `{1}` should not be empty with `{0}` question"" fixture=""" + attributeName + @".xml""><arrange><output id=""{1}"" /></arrange>
 <asserts><assert_not_empty  /></asserts>
 </test>
 ", SecurityElement.Escape(attributeName), outputId);
@@ -259,9 +259,9 @@ namespace ADXAPI
             }
 
 
-            resultXMlTest.AppendLine("</units>");
-            resultXMlTest.AppendLine("</tests>");
-            return resultXMlTest.ToString();
+            resultXmlTest.AppendLine("</units>");
+            resultXmlTest.AppendLine("</tests>");
+            return resultXmlTest.ToString();
         }
 
         bool LoadTests()
