@@ -104,8 +104,8 @@ namespace ADXAPI
                 return new TestResult(this);
             if (LastException != null)
                 return new TestResult(this, false, LastException.Message, 0, 0);
-            Stopwatch currentTime = new Stopwatch();
-            currentTime.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
             _assertCount = 0;
             _errorMessage = "";
             if (TestAgainstFake && _fakeNode != null) 
@@ -161,8 +161,8 @@ namespace ADXAPI
                 if (!string.IsNullOrEmpty(_adxRender.ErrorMessage))
                     _errorMessage += "\r\n==== LAST ERROR ====\r\n" + _adxRender.ErrorMessage;
             }
-            currentTime.Stop();
-            return new TestResult(this, success, _errorMessage, currentTime.Elapsed.TotalMilliseconds, _assertCount);
+            stopwatch.Stop();
+            return new TestResult(this, success, _errorMessage, stopwatch.Elapsed.TotalMilliseconds, _assertCount);
         }
         private void Arrange(ref string outputId)
         {
@@ -307,7 +307,7 @@ namespace ADXAPI
         private bool AssertError(XmlNode assertNode)
         {
             _assertCount++;
-            IError asked = _adxRender.Errors.FirstOrDefault();
+            IError firstError = _adxRender.Errors.FirstOrDefault();
             if (assertNode.Name == ASSERT_ERROR)
             {
                 if (assertNode.Attributes != null && assertNode.Attributes["code"] != null)
@@ -315,9 +315,9 @@ namespace ADXAPI
                     string expected = assertNode.Attributes["code"].Value;
                     if (_adxRender.Errors.Select(error => Tester.ErrorTypeToString(error.Type)).Any(actual => expected == actual))
                         return true;
-                    if (asked != null)
+                    if (firstError != null)
                     {
-                        _errorMessage = "Expected `"+ expected +"` error but was `" + Tester.ErrorTypeToString(asked.Type) + "`";
+                        _errorMessage = "Expected `"+ expected +"` error but was `" + Tester.ErrorTypeToString(firstError.Type) + "`";
                         return false;
                     }
                     _errorMessage = "Expected `"+ expected +"` error but was not triggered";
@@ -334,9 +334,9 @@ namespace ADXAPI
             }
             if (_adxRender.IsRendered && _adxRender.Errors.Count == 0)
                 return true;
-            if (asked != null)
+            if (firstError != null)
             {
-                _errorMessage = "Expected no error but the `" + Tester.ErrorTypeToString(asked.Type) + "` error occurred";
+                _errorMessage = "Expected no error but the `" + Tester.ErrorTypeToString(firstError.Type) + "` error occurred";
                 return false;
             }
             _errorMessage = "Expected no error but an error occurred";
@@ -815,7 +815,7 @@ namespace ADXAPI
         private bool AssertHasAttrTestEquals(string sectionName, string xPath, HtmlNodeCollection htmlNodes, string attName, XmlNode assertNode)
         {
             _assertCount++;
-            bool nonEqual = true;
+            bool allEqual = true;
             string value = assertNode.Attributes["value"].Value;
             string actual = "";
             foreach (HtmlNode node in htmlNodes)
@@ -823,24 +823,24 @@ namespace ADXAPI
                 if (!node.HasAttributes)
                 {
                     actual = "Null";
-                    nonEqual = false;
+                    allEqual = false;
                     break;
                 }
                 if (node.Attributes[attName] == null || node.Attributes[attName].Value != value)
                 {
                     actual = node.Attributes[attName] == null ? "Null" : node.Attributes[attName].Value;
-                    nonEqual = false;
+                    allEqual = false;
                     break;
                 }
             }
             if (assertNode.Name == ASSERT_HAS_ATTR)
             {
-                if (nonEqual)
+                if (allEqual)
                     return true;
                 _errorMessage = "Expected the `" + xPath + "` elements has the attribute `" + attName + "` equals to `" + value + "` in the `" + sectionName + "` but was `" + actual + "`";
                 return false;
             }
-            if (!nonEqual)
+            if (!allEqual)
                 return true;
             _errorMessage = "Expected the `" + xPath + "` elements has not the attribute `" + attName + "` equals to `" + value + "` in the `" + sectionName + "` but at least one of them is equal";
             return false;
@@ -848,32 +848,32 @@ namespace ADXAPI
         private bool AssertHasAttrTestContains(string sectionName, string xPath, HtmlNodeCollection htmlNodes, string attName, XmlNode assertNode)
         {
             _assertCount++;
-            bool nonContains = true;
+            bool allContain = true;
             string value = assertNode.Attributes["contains"].Value;
             string actual = "";
             foreach (HtmlNode node in htmlNodes)
             {
                 if (!node.HasAttributes)
                 {
-                    nonContains = false;
+                    allContain = false;
                     actual = "Null";
                     break;
                 }
                 if (node.Attributes[attName] == null || !node.Attributes[attName].Value.Contains(value))
                 {
                     actual = node.Attributes[attName] == null ? "Null" : node.Attributes[attName].Value;
-                    nonContains = false;
+                    allContain = false;
                     break;
                 }
             }
             if (assertNode.Name == ASSERT_HAS_ATTR)
             {
-                if (nonContains)
+                if (allContain)
                     return true;
                 _errorMessage = "Expected the `" + xPath + "` elements has the attribute `" + attName + "` which contains `" + value + "' in the '" + sectionName + "` but was `" + actual + "`";
                 return false;
             }
-            if (!nonContains)
+            if (!allContain)
                 return true;
             _errorMessage = "Expected the `" + xPath + "` elements has not the attribute `" + attName + "` which contains `" + value + "` in the `" + sectionName + "` but at least one of them contains the value";
             return false;
